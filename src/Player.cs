@@ -1,0 +1,9 @@
+namespace CydaRa.Core
+{
+	public class Player
+	{
+		public Player ()
+		{
+		}
+	}
+}

@@ -71,6 +71,7 @@ namespace CydaRa.Core
 
 			// test
 			LoadGame("SaveGame/samplegame.xml");
+			isStarted = true;
 
 			// Start a display
 			DemoDisplay demo = new DemoDisplay(this);

@@ -73,6 +73,9 @@ namespace CydaRa.Core
 
             MessageQueue.Post(msg);
             thread.Join();
+            // and the messages already handed to the pool
+            while (runningcount > 0)
+                Thread.Sleep(1);
             isRunning = false;
         }
 
@@ -97,8 +100,8 @@ namespace CydaRa.Core
                     {
                         try
                         {
-                            runningcount++;
                             Thing th = allthings[(int)props["oid"]];
+                            Interlocked.Increment(ref runningcount);
                             WorkItem wi = new WorkItem(th, props);
                             ThreadPool.QueueUserWorkItem(HandleIndividualMessage, wi);
                         }
@@ -144,7 +147,7 @@ namespace CydaRa.Core
 
                 updateIndex(wi.thing);
             }
-            runningcount--;
+            Interlocked.Decrement(ref runningcount);
         }
 
         public int CreateObject(string type, PropertySet props)
@@ -153,7 +156,7 @@ namespace CydaRa.Core
 
             try
             {
-                int id = currentOID++;
+                int id = Interlocked.Increment(ref currentOID) - 1;
                 oid = id;
 
                 Property val = (Property)id;
@@ -333,6 +336,7 @@ namespace CydaRa.Core
                         currentOID = currentOID > id ? currentOID : id + 1;
                     }
                     allthings.Add((int)th.Properties["oid"], th);
+                    updateIndex(th);
                     Console.WriteLine("[TM] Loaded thing {0}", th.Properties);
                 }
 

@@ -85,6 +85,11 @@ namespace CydaRa.Core
 		
 		public void SaveGame(string file)
 		{
+			// the game stands still while it is written
+			bool running = thingmanager.IsRunning;
+			if (running)
+				thingmanager.Stop();
+
 			XmlWriterSettings settings = new XmlWriterSettings();
 			settings.Indent = true;
 			settings.CloseOutput = true;
@@ -103,6 +108,9 @@ namespace CydaRa.Core
 			
 			// All done
 			w.Close();
+
+			if (running)
+				thingmanager.Start();
 		}
 		
 		public void LoadGame(string file)
@@ -111,6 +119,8 @@ namespace CydaRa.Core
 			{
 				thingmanager.Stop();
 			}
+			// the old game's pending messages must not reach the new game's things
+			MessageQueue.Get(Internal.ThingManagerQueueID).Clear();
 			
 			XmlReaderSettings settings = new XmlReaderSettings();
 			settings.IgnoreWhitespace = true;

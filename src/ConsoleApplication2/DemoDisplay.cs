@@ -148,7 +148,11 @@ namespace CydaRa.Core
 			foreach (int ignored in allOIDs)
 			{
 				oid = ignored;
-				ps = thingmanager.GetThingProperties(oid);
+				try {
+					ps = thingmanager.GetThingProperties(oid);
+				} catch (ArgumentException) {
+					continue; // removed since GetAllOIDs
+				}
 				x = (uint)(double)ps["x"];
 				y = (uint)(double)ps["y"];
 				type = (string)ps["type"];

@@ -72,6 +72,17 @@ namespace CydaRa.Tests
 			ThingManager tm = Load(c, "SaveGame/samplegame.xml");
 			try
 			{
+				// a carrier asked for an item that is gone: its handler throws, and the game goes on
+				PropertySet ev = new PropertySet();
+				ev["oid"] = Find(tm, "CARRIER")["oid"];
+				ev["message"] = "Carry";
+				ev["item"] = 9999;
+				Message m = new Message();
+				m.QueueID = Internal.ThingManagerQueueID;
+				m.Type = ThingManager.IndividualMessageType;
+				m.Data = ev;
+				MessageQueue.Post(m);
+
 				WaitFor(tm, "IRON_SMELTER", "COAL");
 			}
 			finally

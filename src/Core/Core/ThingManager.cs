@@ -100,7 +100,11 @@ namespace CydaRa.Core
                     {
                         try
                         {
-                            Thing th = allthings[(int)props["oid"]];
+                            Thing th;
+                            lock (allthings)
+                            {
+                                th = allthings[(int)props["oid"]];
+                            }
                             Interlocked.Increment(ref runningcount);
                             WorkItem wi = new WorkItem(th, props);
                             ThreadPool.QueueUserWorkItem(HandleIndividualMessage, wi);
@@ -128,7 +132,14 @@ namespace CydaRa.Core
 
             lock (wi.thing)
             {
-                wi.thing.HandleMessage(wi.msg);
+                try
+                {
+                    wi.thing.HandleMessage(wi.msg);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("[TM] Got exception while handling message : {0}", e);
+                }
 
                 if (wi.thing.Properties.ContainsKey("debug"))
                 {

@@ -100,11 +100,7 @@ namespace CydaRa.Core
                     {
                         try
                         {
-                            Thing th;
-                            lock (allthings)
-                            {
-                                th = allthings[(int)props["oid"]];
-                            }
+                            Thing th = allthings[(int)props["oid"]];
                             Interlocked.Increment(ref runningcount);
                             WorkItem wi = new WorkItem(th, props);
                             ThreadPool.QueueUserWorkItem(HandleIndividualMessage, wi);

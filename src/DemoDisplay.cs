@@ -141,13 +141,11 @@ namespace CydaRa.Core
 			}
 			
 			int[] allOIDs = thingmanager.GetAllOIDs();
-			int oid;
 			PropertySet ps;
 			uint x, y;
 			string type;
-			foreach (int ignored in allOIDs)
+			foreach (int oid in allOIDs)
 			{
-				oid = ignored;
 				try {
 					ps = thingmanager.GetThingProperties(oid);
 				} catch (ArgumentException) {
@@ -171,7 +169,7 @@ namespace CydaRa.Core
 					
 			}
 			
-			((GLib.SignalArgs)args).RetVal = true;
+			args.RetVal = true;
 		}
 		
 		public static bool RefreshDisplay()

@@ -63,8 +63,7 @@ namespace CydaRa.Core
 			}
 			
 			// Call Exit and Enter methods if necessary
-			String newst = "";
-			newst = Enum.GetName(state.GetValue (this, null).GetType (), (int)state.GetValue (this, null));
+			String newst = Enum.GetName(state.GetValue (this, null).GetType (), (int)state.GetValue (this, null));
 			
 			if (newst != stname)
 			{

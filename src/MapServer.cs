@@ -176,13 +176,11 @@ namespace CydaRa.Core
 		{
         		int max = int.MinValue;
         		int min = int.MaxValue;
-        		int val;
 
         		foreach (int elem in heightMap)
         		{
-                		val = elem;
-                		max = (val <= max) ? max : val;
-                		min = (val >= min) ? min : val;
+                		max = (elem <= max) ? max : elem;
+                		min = (elem >= min) ? min : elem;
         		}
         		max -= min;
         		for (uint i = 0; i < mapsize; i++) {

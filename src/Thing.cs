@@ -65,8 +65,6 @@ namespace CydaRa.Core
 		public struct State {
 			public const int Idle = 0;
 			public const int Busy = 1;
-
-			private byte padding;
 		}
 		
 

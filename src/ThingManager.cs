@@ -68,7 +68,7 @@ namespace CydaRa.Core
         {
             Message msg = new Message();
             msg.Type = AdminMessageType;
-            msg.QueueID = CydaRa.Core.Internal.ThingManagerQueueID;
+            msg.QueueID = Internal.ThingManagerQueueID;
             msg.Data = StopOrder;
 
             MessageQueue.Post(msg);
@@ -81,7 +81,7 @@ namespace CydaRa.Core
 
         public void Run()
         {
-            MessageQueue messages = MessageQueue.Get(CydaRa.Core.Internal.ThingManagerQueueID);
+            MessageQueue messages = MessageQueue.Get(Internal.ThingManagerQueueID);
             messages.Start();
 
 
@@ -163,12 +163,10 @@ namespace CydaRa.Core
 
             try
             {
-                int id = Interlocked.Increment(ref currentOID) - 1;
-                oid = id;
+                oid = Interlocked.Increment(ref currentOID) - 1;
 
-                Property val = (Property)id;
-                props["oid"] = (Property)id;
-                props["type"] = (Property)type;
+                props["oid"] = oid;
+                props["type"] = type;
 
                 Thing th = new Thing(props, this, mapserver);
 
@@ -178,7 +176,7 @@ namespace CydaRa.Core
                 }
 
                 PropertySet ps = new PropertySet();
-                ps["message"] = (Property)"Created";
+                ps["message"] = "Created";
                 lock (th)
                 {
                     th.SendSelf(ps);
@@ -307,13 +305,11 @@ namespace CydaRa.Core
         public void ReadXml(XmlReader reader)
         {
             reader.ReadToFollowing("things");
-            XmlReader reader2 = reader.ReadSubtree();
-            ReadThingsXml(reader2);
+            ReadThingsXml(reader.ReadSubtree());
 
             if (reader.ReadToFollowing("thingmessages"))
             {
-                XmlReader reader3 = reader.ReadSubtree();
-                ReadMessagesXml(reader3);
+                ReadMessagesXml(reader.ReadSubtree());
             }
         }
 
@@ -335,7 +331,7 @@ namespace CydaRa.Core
                     if (!th.Properties.ContainsKey("oid") || (string)th.Properties["oid"] == "auto")
                     {
                         int id = currentOID++;
-                        th.Properties["oid"] = (Property)id;
+                        th.Properties["oid"] = id;
                     }
                     else
                     {
@@ -353,7 +349,7 @@ namespace CydaRa.Core
         private void ReadMessagesXml(XmlReader reader)
         {
             reader.ReadToFollowing("thingmessages");
-            MessageQueue messages = MessageQueue.Get(CydaRa.Core.Internal.ThingManagerQueueID);
+            MessageQueue messages = MessageQueue.Get(Internal.ThingManagerQueueID);
             messages.ReadXml(reader);
         }
 
@@ -379,7 +375,7 @@ namespace CydaRa.Core
         private void WriteMessagesXml(XmlWriter writer)
         {
             writer.WriteStartElement("thingmessages");
-            MessageQueue messages = MessageQueue.Get(CydaRa.Core.Internal.ThingManagerQueueID);
+            MessageQueue messages = MessageQueue.Get(Internal.ThingManagerQueueID);
             messages.WriteXml(writer);
             writer.WriteEndElement();
         }

@@ -105,15 +105,15 @@ namespace CydaRa.Core
 
 		private void IncreaseMap(int[,] heightMap, short maxHeight, short numberOfMountains)
 		{
-        		int mountaine_i, mountaine_j, mountaine_height;
+        		int mountain_i, mountain_j, mountain_height;
 		       	Random random = new Random();
 
 		        for (short i = 0; i < numberOfMountains; i++) {
-               			mountaine_height = maxHeight / ((i/150)+1);
-               			mountaine_height *= 1-2*random.Next(0,2);   //substract the mountain if mountain_height<0
-               			mountaine_i = random.Next((int)mapsize);  //random i and j for the center of the mountain
-               			mountaine_j = random.Next((int)mapsize);
-               			IncreaseCone(heightMap, mountaine_i, mountaine_j, mountaine_height);
+               			mountain_height = maxHeight / ((i/150)+1);
+               			mountain_height *= 1-2*random.Next(0,2);   //substract the mountain if mountain_height<0
+               			mountain_i = random.Next((int)mapsize);  //random i and j for the center of the mountain
+               			mountain_j = random.Next((int)mapsize);
+               			IncreaseCone(heightMap, mountain_i, mountain_j, mountain_height);
         		}
 		
 		}

@@ -280,12 +280,12 @@ namespace CydaRa.Core
         /* Returns a clone of the properties of the thing */
         public PropertySet GetThingProperties(int oid)
         {
-            Thing the;
+            Thing th;
             lock (allthings)
             {
                 try
                 {
-                    the = allthings[oid];
+                    th = allthings[oid];
                 }
                 catch
                 {
@@ -294,9 +294,9 @@ namespace CydaRa.Core
             }
 
             PropertySet ret = null;
-            lock (the)
+            lock (th)
             {
-                ret = new PropertySet(the.Properties);
+                ret = new PropertySet(th.Properties);
             }
 
             return ret;
